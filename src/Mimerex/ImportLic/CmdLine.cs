@@ -6,15 +6,15 @@ namespace Mimerex.ImportLic
         {
             // Each switch is keyed by its CmdParam value; a duplicate name or key makes this
             // constructor throw.
-            AddParam("input", (int)CmdParam.ParInputDir);
-            AddParam("import", (int)CmdParam.ParImportDir);
-            AddParam("force", (int)CmdParam.ParForce);
-            AddParam("db", (int)CmdParam.ParDatabaseName);
-            AddParam("server", (int)CmdParam.ParServer);
-            AddParam("help", (int)CmdParam.ParHelp);
-            AddParam("headers", (int)CmdParam.ParHeaders);
-            AddParam("conn", (int)CmdParam.ParSqlConnectionString);
-            AddParam("mode", (int)CmdParam.ParMode);
+            AddParam("input", (int)CmdParam.Input);
+            AddParam("import", (int)CmdParam.Import);
+            AddParam("force", (int)CmdParam.ForceImport);
+            AddParam("db", (int)CmdParam.Db);
+            AddParam("server", (int)CmdParam.Server);
+            AddParam("help", (int)CmdParam.Help);
+            AddParam("headers", (int)CmdParam.Headers);
+            AddParam("conn", (int)CmdParam.Conn);
+            AddParam("mode", (int)CmdParam.Mode);
         }
 
         public Mimerex.CmdLine.CmdLineParameter this[CmdParam cmdParam] => base[(int)cmdParam];
