@@ -117,8 +117,10 @@ select scope_identity();", "@licHistId", item.lintLicHistId, "@nodeId", item.Nod
         /// </summary>
         public static void Release(int licHistItemId, DateTime? releaseDate)
         {
-            Sql.NonQuery("update tblLicHistItem set dteReleased=@released where intLicHistItemId=@itemId",
-                "@released", releaseDate ?? DateTime.Now, "@itemId", licHistItemId);
+            Sql.NonQuery(@"update tblLicHistItem set dteReleased=@released where intLicHistItemId=@itemId;
+declare @licHistId int;
+select @licHistId=lintLicHistId from tblLicHistItem where intLicHistItemId=@itemId;
+exec spRefreshLicProductCoverage @licHistId", "@released", releaseDate ?? DateTime.Now, "@itemId", licHistItemId);
         }
     }
 }
