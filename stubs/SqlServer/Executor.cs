@@ -309,10 +309,17 @@ namespace SqlServerStandIn
 
         /// <summary>
         /// Finds what SQLite writes otherwise: TOP n becomes LIMIT n, SELECT @v = expr becomes
-        /// SELECT expr, and an IDENTITY column becomes SQLite's INTEGER PRIMARY KEY.
+        /// SELECT expr, an IDENTITY column becomes SQLite's INTEGER PRIMARY KEY, and a text column
+        /// gets COLLATE NOCASE.
         /// </summary>
         private class Rewriter : TSqlFragmentVisitor
         {
+            /// <summary>Text columns compare as SQL Server's default, case-insensitive collation does.</summary>
+            private static readonly SqlDataTypeOption[] CaseInsensitive =
+            {
+                SqlDataTypeOption.Char, SqlDataTypeOption.VarChar, SqlDataTypeOption.Text,
+                SqlDataTypeOption.NChar, SqlDataTypeOption.NVarChar, SqlDataTypeOption.NText,
+            };
             public readonly Dictionary<int, string> Replace = new Dictionary<int, string>();
             public readonly Dictionary<int, string> After = new Dictionary<int, string>();
 
@@ -338,6 +345,8 @@ namespace SqlServerStandIn
 
             public override void Visit(ColumnDefinition node)
             {
+                if (node.DataType is SqlDataTypeReference type && CaseInsensitive.Contains(type.SqlDataTypeOption) && node.Collation == null)
+                    After[node.DataType.LastTokenIndex] = " COLLATE NOCASE";
                 if (node.IdentityOptions == null)
                     return;
                 Omit(node.IdentityOptions.FirstTokenIndex, node.IdentityOptions.LastTokenIndex);

@@ -12,6 +12,9 @@ namespace ImportLic.Tests
     /// </summary>
     public static class ImportLicProgram
     {
+        /// <summary>
+        /// Runs in the temp folder, since a path that starts with '/' would be taken for a switch.
+        /// </summary>
         public static (int Code, string Output) Run(params string[] args) => Start("ImportLic.dll", args, p =>
         {
             string output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
@@ -21,7 +24,12 @@ namespace ImportLic.Tests
 
         internal static T Start<T>(string dll, IEnumerable<string> args, Func<Process, T> use)
         {
-            ProcessStartInfo info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+            ProcessStartInfo info = new ProcessStartInfo("dotnet")
+            {
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                WorkingDirectory = Path.GetTempPath(),
+            };
             info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, dll));
             foreach (string arg in args)
                 info.ArgumentList.Add(arg);
@@ -90,7 +98,7 @@ namespace ImportLic.Tests
             string path = Path.GetTempFileName();
             File.WriteAllLines(path, lines);
             _files.Add(path);
-            return path;
+            return Path.GetFileName(path);
         }
 
         protected (int Code, string Output) Run(string csv, params string[] switches)
