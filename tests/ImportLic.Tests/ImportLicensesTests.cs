@@ -46,7 +46,8 @@ join tDocument a on a.AMDocumentId=d.id where d.lintDocumentKindId=1 and d.IdNum
                 "Reader;;1;per user;2024-01-15;;;oem;;;;;;;ghost;;;;;",
                 "Reader;;3;per device;2024-01-15;;;multi;;;;;;;;;;;;;INV-9;;bad date;;;",
                 "Reader;;1;per device;2024-01-15;;;OEM;;;;;;",
-                "too;short"), "/import");
+                "too;short",
+                "Reader;;1;per device;2024-01-15;;;normal;;;;;;;;;;;;;INV-9;INV-9b"), "/import");
 
             Assert.Equal(1, code);
             Assert.Contains(" L:  1,C: 0: Unknown or multiple product 'Nope'", output);
@@ -66,7 +67,8 @@ join tDocument a on a.AMDocumentId=d.id where d.lintDocumentKindId=1 and d.IdNum
             Assert.Contains(" L:  6,C: 7: When license type is 'multi', license count should be 1", output);
             Assert.Contains(" L:  7,C: 7: OEM license should have PC item defined", output);
             Assert.Contains(" L:  8     : Low number of columns (2 < 14)", output);
-            Assert.Contains("Licenses skipped :   7", output);
+            Assert.Contains(" L:  9,C:22: Low number of columns (DOC date not found)", output);
+            Assert.Contains("Licenses skipped :   8", output);
             Assert.Contains("Warnings         :   2", output);
             Assert.Equal(0, Count("select count(*) from tblLicHist"));
         }

@@ -808,13 +808,13 @@ ImportLic.exe /input ""D:\licenceItems.csv"" /server ""server.\sql"" /db ""mimer
                 // Process DOC. DATE - Col.22
                 if (line.Length > (int)ColDefImpLic.DocNo && line[(int)ColDefImpLic.DocNo].Length > 0)
                 {
-                  if (line.Length > (int)ColDefImpLic.DocNo && line.Length < (int)ColDefImpLic.DocDate)
+                  if (line.Length > (int)ColDefImpLic.DocNo && line.Length <= (int)ColDefImpLic.DocDate)
                   {
                     WriteRedLine(string.Format(" L:{0,3},C:{1,2}: Low number of columns (DOC date not found)", nRow, (int)ColDefImpLic.DocDate));
                     IgnoreLine(nRow);
                   }
                   else
-                    if (line.Length >= (int)ColDefImpLic.DocDate)
+                    if (line.Length > (int)ColDefImpLic.DocDate)
                     {
                       if (!CheckDate(line[(int)ColDefImpLic.DocDate], false))
                       {
