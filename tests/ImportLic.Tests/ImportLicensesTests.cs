@@ -19,16 +19,17 @@ INSERT INTO tblProperty (lintNodeId, lintKindId, txtValue) VALUES (101, 1, 'PC01
         [Fact]
         public void ImportCreatesLicencesItemsInvoiceCertificateAndLinks()
         {
-            var (code, output) = Run(Csv(OfficeLine, ReaderLine), "/import");
+            var (code, output) = Run(Csv(OfficeLine, ReaderLine, "Office 2021;;2;per device;2024-03-01;;;normal;;;;;;;PC01"), "/import");
 
             Assert.Equal(0, code);
-            Assert.Contains("Licenses imported:   2", output);
+            Assert.Contains("Licenses imported:   3", output);
             Assert.Equal(1, Count(@"select count(*) from tblLicHist where lintProductId=1 and LicenseCount=5 and txtLicName='My Office'
 and LicKindId=1 and LicTypeId=1 and OrganizationNodeId=103 and txtActivationKey='AK-1' and dteDateExpire is not null and CreatedPersonId=1"));
             Assert.Equal(1, Count("select count(*) from tblLicHist where lintProductId=2 and txtLicName='Reader' and LicKindId=2 and LicTypeId=3"));
             Assert.Equal(1, Count("select count(*) from tblLicHistItem i join tblLicHist l on l.intLicHistId=i.lintLicHistId where l.lintProductId=1 and i.NodeId=101 and i.txtMemo='item note'"));
             Assert.Equal(1, Count("select count(*) from tblLicHistItem i join tblLicHist l on l.intLicHistId=i.lintLicHistId where l.lintProductId=2 and i.NodeId=102"));
-            Assert.Equal(2, Count("select count(*) from tblLicProductCoverage where ItemCount=1"));
+            Assert.Equal(1, Count("select count(*) from tblLicHistItem i join tblLicHist l on l.intLicHistId=i.lintLicHistId where l.LicenseCount=2 and i.NodeId=101"));
+            Assert.Equal(3, Count("select count(*) from tblLicProductCoverage where ItemCount=1"));
             Assert.Equal(1, Count(@"select count(*) from tblDocument d join tblCompany c on c.intCompanyId=d.lintResellerCompanyId
 join tDocument a on a.AMDocumentId=d.id where d.lintDocumentKindId=1 and d.IdNumber='INV-1' and c.txtName='My Reseller' and c.bolReseller=1 and a.sDocument='Invoices\inv1.pdf'"));
             Assert.Equal(1, Count("select count(*) from tblDocument where lintDocumentKindId=4 and IdNumber='CERT-1'"));

@@ -1002,6 +1002,10 @@ ImportLic.exe /input ""D:\licenceItems.csv"" /server ""server.\sql"" /db ""mimer
               // skiping bad lines
               if (IgnoredLine(nRow)) continue;
 
+              // The item and document columns may be missing at the end of a line: they read as empty.
+              if (line.Length < (int)ColDefImpLic.ColCount)
+                line = line.Concat(Enumerable.Repeat("", (int)ColDefImpLic.ColCount - line.Length)).ToArray();
+
               SqlCommand cmd = new SqlCommand();
               cmd.Transaction = conTran;
               int lichist_id = 0;
@@ -1040,8 +1044,6 @@ ImportLic.exe /input ""D:\licenceItems.csv"" /server ""server.\sql"" /db ""mimer
               string itm_cost = "";
               string itm_note = "";
 
-              // This condition only checks that ItmPcUser exists, but it reads up to ItmNote, so a
-              // line cut off between those columns would throw.
               if (line.Length > (int)ColDefImpLic.ItmPcUser)
               {
                 pc_user     = line[(int)ColDefImpLic.ItmPcUser];
