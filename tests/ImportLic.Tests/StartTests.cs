@@ -23,6 +23,16 @@ namespace ImportLic.Tests
         }
 
         [Fact]
+        public void AnUnreachableServerIsReportedAndEndsWithOne()
+        {
+            var (code, output) = ImportLicProgram.Run("/input", "x.csv", "/conn", "Server=127.0.0.1,1;Database=x;User ID=sa;Password=any;Encrypt=False;Connect Timeout=3");
+
+            Assert.Equal(1, code);
+            Assert.Contains("SqlException", output);
+            Assert.DoesNotContain("Unhandled exception", output);
+        }
+
+        [Fact]
         public void AMissingFileOrAnUnknownModeStopsBeforeTheCheck()
         {
             var (code, output) = Run("no-such-file.csv");

@@ -614,9 +614,9 @@ ImportLic.exe /input ""D:\licenceItems.csv"" /server ""server.\sql"" /db ""mimer
         }
 
       // Check SQL connection and database
-      Db.ConString = ConnectionString;
       try
       {
+        Db.ConString = ConnectionString;
         using (SqlConnection conn = new SqlConnection(ConnectionString))
         {
           conn.Open();
