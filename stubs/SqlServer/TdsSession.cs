@@ -55,8 +55,9 @@ namespace SqlServerStandIn
                     Send(TabularResult, w.ToArray());
                 }
             }
-            catch (Exception ex) when (ex is IOException || ex is SocketException || ex is InvalidDataException)
+            catch (Exception ex)
             {
+                // Only this connection ends; the others go on.
                 Console.Error.WriteLine("connection closed: " + ex.Message);
             }
             finally
