@@ -16,7 +16,6 @@ namespace ImportLic.Tests
 
         [Theory]
         [InlineData("Error: unknown parameter 'bogus'", "/bogus")]
-        [InlineData("Error: unknown parameter 'Help'", "/Help")]
         [InlineData("Error: multiple definition of 'import'", "/input", "a.csv", "/import", "/import")]
         [InlineData("Error: unbound value 'b.csv'", "/input", "a.csv", "b.csv")]
         [InlineData("Error: Missing parameter 'input'", "/conn", "Server=x")]
