@@ -178,6 +178,14 @@ namespace SqlServerStandIn
         {
             string[] names = Enumerable.Range(0, rd.FieldCount).Select(rd.GetName).ToArray();
             string[] declared = Enumerable.Range(0, rd.FieldCount).Select(rd.GetDataTypeName).ToArray();
+            List<object[]> rows = ReadRows(rd);
+            ColumnType[] types = Enumerable.Range(0, names.Length).Select(i => TokenWriter.TypeFor(declared[i], rows.Select(r => r[i]))).ToArray();
+            _w.ResultSet(names, types, rows);
+            return rows.Count;
+        }
+
+        private static List<object[]> ReadRows(SqliteDataReader rd)
+        {
             List<object[]> rows = new List<object[]>();
             while (rd.Read())
             {
@@ -185,9 +193,7 @@ namespace SqlServerStandIn
                 rd.GetValues(row);
                 rows.Add(row);
             }
-            ColumnType[] types = Enumerable.Range(0, names.Length).Select(i => TokenWriter.TypeFor(declared[i], rows.Select(r => r[i]))).ToArray();
-            _w.ResultSet(names, types, rows);
-            return rows.Count;
+            return rows;
         }
 
         /// <summary>
@@ -199,15 +205,10 @@ namespace SqlServerStandIn
             string[] columns = output.SelectColumns.Cast<SelectScalarExpression>()
                 .Select(c => ((ColumnReferenceExpression)c.Expression).MultiPartIdentifier.Identifiers.Last().Value).ToArray();
             string target = scope.Tables[((VariableTableReference)output.IntoTable).Variable.Name];
-            List<object[]> rows = new List<object[]>();
+            List<object[]> rows;
             using (SqliteCommand cmd = Command(insert, scope, "", " RETURNING " + string.Join(", ", columns), output))
             using (SqliteDataReader rd = cmd.ExecuteReader())
-                while (rd.Read())
-                {
-                    object[] row = new object[rd.FieldCount];
-                    rd.GetValues(row);
-                    rows.Add(row);
-                }
+                rows = ReadRows(rd);
             foreach (object[] row in rows)
                 using (SqliteCommand add = NewCommand("INSERT INTO " + target + " VALUES (" + string.Join(", ", row.Select((_, i) => "$p" + i)) + ")"))
                 {
