@@ -38,12 +38,13 @@ where n.intNodeId={jane} and n.lintClassId=7 and n.IsActive=1 and n.txtName='Jan
         }
 
         [Fact]
-        public void ACheckOnlyRunAssignsAndReleasesNothing()
+        public void ACheckOnlyRunCreatesAssignsAndReleasesNothing()
         {
             var (code, output) = Run(Csv("PBI;50;jane.doe@example.com;"), "/mode", "UpdateItems");
 
             Assert.Equal(1, code);
             Assert.Contains("NOTE: If you want to import data", output);
+            Assert.Equal(0, Count("select count(*) from tblNode where intNodeId > 12"));
             Assert.Equal(2, Count("select count(*) from tblLicHistItem where lintLicHistId=20 and dteReleased is null"));
             Assert.Equal(1, Count(ValidBob));
             Assert.Equal(10, Count("select LicenseCount from tblLicHist where intLicHistId=20"));

@@ -1751,6 +1751,11 @@ INSERT INTO LicHistDocument (LicHistId,AMDocumentId) VALUES (@lichistid,@certid)
       string[] line;
       int nRow = 0;
 
+      // The check creates the users that are missing. It runs in a transaction that is committed
+      // only when the import follows, so a check alone leaves the database as it was.
+      SqlTransaction chkTran = conn.BeginTransaction();
+      APIConfig.ConfigureMimerexAPI(sysPerson, conn, chkTran, ConnectionString);
+
       // Check CSV data integrity
       try
       {
@@ -1791,7 +1796,7 @@ INSERT INTO LicHistDocument (LicHistId,AMDocumentId) VALUES (@lichistid,@certid)
           // lines reuse its result, including its count and validity.
           if (!licenses.TryGetValue(id.ToLower(), out lic))
           {
-            var cmd = new SqlCommand(@"select intLicHistId, LicKindId, AutoAssign from tblLicHist where lower(UId)=lower(@uid)", conn);
+            var cmd = new SqlCommand(@"select intLicHistId, LicKindId, AutoAssign from tblLicHist where lower(UId)=lower(@uid)", conn, chkTran);
             cmd.Parameters.Add("@uid", SqlDbType.NVarChar, 255).Value = id;
             int dbId = 0;
             int licKind = 0;
@@ -1890,7 +1895,7 @@ INSERT INTO LicHistDocument (LicHistId,AMDocumentId) VALUES (@lichistid,@certid)
                             where n.IsActive = 1
 	                            and n.lintClassId=7
 	                            and lower(p.txtValue) = lower(@email)
-                            group by p.txtValue", conn))
+                            group by p.txtValue", conn, chkTran))
             {
               cmd.Parameters.Add("@email", SqlDbType.NVarChar, 255).Value = email;
 
@@ -1904,8 +1909,8 @@ INSERT INTO LicHistDocument (LicHistId,AMDocumentId) VALUES (@lichistid,@certid)
               }
             }
 
-            // A missing user is created at once during the check phase, even on a dry run without
-            // /import. Here the SQL commands do not use a transaction.
+            // A missing user is created at once during the check phase, inside the check's
+            // transaction.
             if (nodeId == 0)
             {
               var folderId = Mimerex.API.AM.Object.FindOrCreateImportedObjectsFolder();
@@ -1919,7 +1924,7 @@ INSERT INTO LicHistDocument (LicHistId,AMDocumentId) VALUES (@lichistid,@certid)
                 }
                 catch (Exception ex) when (ex is Mimerex.API.AM.Exceptions.InvalidPropertyException) { }
               }
-              using (var cmd = new SqlCommand(@"exec spCalcNodeName @nodeId", conn))
+              using (var cmd = new SqlCommand(@"exec spCalcNodeName @nodeId", conn, chkTran))
               {
                 cmd.Parameters.Add("nodeId", SqlDbType.Int).Value = nodeId;
                 cmd.ExecuteNonQuery();
@@ -1953,10 +1958,12 @@ INSERT INTO LicHistDocument (LicHistId,AMDocumentId) VALUES (@lichistid,@certid)
 
       if ((ngErrors != 0 && !CmdLine[CmdParam.ForceImport].IsPresent) || !CmdLine[CmdParam.Import].IsPresent)
       {
+        chkTran.Rollback();
         ShowStatisticsForUpdateItems();
         Console.WriteLine("NOTE: If you want to import data, use /import switch or /force if necessary");
         return 1; // errors occurred
       }
+      chkTran.Commit();
 
       // ---------------------------------------
       // Start import into DB
