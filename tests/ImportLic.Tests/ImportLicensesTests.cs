@@ -19,10 +19,11 @@ INSERT INTO tblProperty (lintNodeId, lintKindId, txtValue) VALUES (101, 1, 'PC01
         [Fact]
         public void ImportCreatesLicencesItemsInvoiceCertificateAndLinks()
         {
-            var (code, output) = Run(Csv(OfficeLine, ReaderLine, "Office 2021;;2;per device;2024-03-01;;;normal;;;;;;;PC01"), "/import");
+            var (code, output) = Run(Csv(OfficeLine, ReaderLine, "Office 2021;;2;per device;2024-03-01;;;normal;;;;;;;PC01",
+                "Reader;;3;per device;2024-03-01;;;normal;;;;;;;;;;;;;INV-2;;2024-02-28"), "/import");
 
             Assert.Equal(0, code);
-            Assert.Contains("Licenses imported:   3", output);
+            Assert.Contains("Licenses imported:   4", output);
             Assert.Equal(1, Count(@"select count(*) from tblLicHist where lintProductId=1 and LicenseCount=5 and txtLicName='My Office'
 and LicKindId=1 and LicTypeId=1 and OrganizationNodeId=103 and txtActivationKey='AK-1' and dteDateExpire is not null and CreatedPersonId=1"));
             Assert.Equal(1, Count("select count(*) from tblLicHist where lintProductId=2 and txtLicName='Reader' and LicKindId=2 and LicTypeId=3"));
@@ -33,7 +34,8 @@ and LicKindId=1 and LicTypeId=1 and OrganizationNodeId=103 and txtActivationKey=
             Assert.Equal(1, Count(@"select count(*) from tblDocument d join tblCompany c on c.intCompanyId=d.lintResellerCompanyId
 join tDocument a on a.AMDocumentId=d.id where d.lintDocumentKindId=1 and d.IdNumber='INV-1' and c.txtName='My Reseller' and c.bolReseller=1 and a.sDocument='Invoices\inv1.pdf'"));
             Assert.Equal(1, Count("select count(*) from tblDocument where lintDocumentKindId=4 and IdNumber='CERT-1'"));
-            Assert.Equal(3, Count("select count(*) from LicHistDocument"));
+            Assert.Equal(1, Count("select count(*) from tblDocument d join LicHistDocument l on l.AMDocumentId=d.id where d.IdNumber='INV-2'"));
+            Assert.Equal(4, Count("select count(*) from LicHistDocument"));
         }
 
         [Fact]
