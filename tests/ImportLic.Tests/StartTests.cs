@@ -46,5 +46,16 @@ namespace ImportLic.Tests
             Assert.Contains("Uknown mode.", output);
             Assert.DoesNotContain("Checking CSV", output);
         }
+
+        [Fact]
+        public void ABrokenQuoteInTheFileIsReportedAndEndsWithOne()
+        {
+            string csv = Csv("Reader;\"My Reader\" 2;1;per device;2024-01-15;;;normal;;;;;;");
+
+            var (code, output) = Run(csv);
+
+            Assert.Equal(1, code);
+            Assert.Contains($"Can't read file '{csv}': Mimerex.CSVReaderException: Unexpected text after quoted field", output);
+        }
     }
 }

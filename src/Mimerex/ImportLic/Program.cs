@@ -672,7 +672,7 @@ ImportLic.exe /input ""D:\licenceItems.csv"" /server ""server.\sql"" /db ""mimer
         } // csv reader & sqlconnection 
 
       }
-      catch (IOException ex)
+      catch (Exception ex) when (ex is IOException || ex is CSVReaderException)
       {
         WriteRedLine(string.Format("Can't read file '{0}': {1}", CmdLine[CmdParam.Input].Value, ex.ToString()));
         return 1;
