@@ -1364,8 +1364,8 @@ SELECT TOP 1 id FROM @ident_table", conn, conTran);
 
                 // The INSERT ... SELECT takes its creator from tPerson rows where bPersonSystem=1.
                 // If there is no such row, nothing is inserted, and TOP 1 over the empty table
-                // variable yields no row.
-                lichist_id = (int)cmd.ExecuteScalar();
+                // variable yields no row, read as 0.
+                lichist_id = Convert.ToInt32(cmd.ExecuteScalar());
                 if (lichist_id == 0)
                 {
                   if (CmdLine[CmdParam.ForceImport].IsPresent)
