@@ -1647,14 +1647,14 @@ SELECT @documentid;", conn, conTran);
                         if (CmdLine[CmdParam.ForceImport].IsPresent)
                         {
                           WriteYellowLine(string.Format(" L:{0,3},C:{1,2}: Can't create certificate, '{2}' was not imported", 
-                                                        nRow, (int)ColDefImpLic.DocNo, invoice_no));
+                                                        nRow, (int)ColDefImpLic.LicCertNo, certno));
                           ngLicSkipped++;
                           continue;
                         }
                         else
                         {
                           WriteRedLine(string.Format(" L:{0,3},C:{1,2}: Can't create certificate '{2}'", 
-                                                     nRow, (int)ColDefImpLic.DocNo, invoice_no));
+                                                     nRow, (int)ColDefImpLic.LicCertNo, certno));
                           ngLicImported = 0;
                           conTran.Rollback();
                           ShowStatisticsForImportLicenses();
@@ -1674,13 +1674,13 @@ INSERT INTO LicHistDocument (LicHistId,AMDocumentId) VALUES (@lichistid,@certid)
                       if (CmdLine[CmdParam.ForceImport].IsPresent)
                       {
                         WriteYellowLine(string.Format(" L:{0,3},C:{1,2}: Can't create certificate link, '{2}' was not imported", 
-                                                      nRow, (int)ColDefImpLic.DocNo, invoice_no));
+                                                      nRow, (int)ColDefImpLic.LicCertNo, certno));
                         ngLicSkipped++;
                       }
                       else
                       {
                         WriteRedLine(string.Format(" L:{0,3},C:{1,2}: Can't create certificate link for '{2}'", 
-                                                   nRow, (int)ColDefImpLic.DocNo, invoice_no));
+                                                   nRow, (int)ColDefImpLic.LicCertNo, certno));
                         ngLicImported = 0;
                         conTran.Rollback();
                         ShowStatisticsForImportLicenses();
