@@ -285,8 +285,7 @@ ImportLic.exe /input ""D:\licenceItems.csv"" /server ""server.\sql"" /db ""mimer
       Console.ForegroundColor = ConsoleColor.Red;
       Console.WriteLine(str);
       Console.ResetColor();
-      // Every red line counts as an error. The import phase also increments ngErrors after calling
-      // this, so some failures are counted twice.
+      // Every red line counts as an error.
       ngErrors++;
     } // WriteRedLine
 
@@ -1102,7 +1101,6 @@ WHERE lh.lintProductId=@productId
               if (!dicProducts.TryGetValue(prodname.ToLower(), out productId))
               {
                 WriteRedLine(string.Format(" L:{0,3},C:{1,2}: Unknown or multiple product '{2}'", nRow, (int)ColDefImpLic.LicProduct, prodname));
-                ngErrors++;
                 if (CmdLine[CmdParam.ForceImport].IsPresent)
                 {
                   ngLicSkipped++;
@@ -1147,7 +1145,6 @@ WHERE lh.lintProductId=@productId
                   default:
                     WriteRedLine(string.Format(" L:{0,3},C:{1,2}: Unknown license type '{2}' (must be: Normal,Multi,Float,OEM,CAL)", 
                                                nRow, (int)ColDefImpLic.LicType, line[(int)ColDefImpLic.LicType]));
-                    ngErrors++;
                     if (CmdLine[CmdParam.ForceImport].IsPresent)
                     {
                       ngLicSkipped++;
@@ -1323,7 +1320,6 @@ SELECT TOP 1 id FROM @ident_table", conn, conTran);
                   default:
                     WriteRedLine(string.Format(" L:{0,3},C:{1,2}: Unknown license type '{2}' (must be: Normal,Multi,Float,OEM, CAL)",
                                                nRow, (int)ColDefImpLic.LicType, line[(int)ColDefImpLic.LicType]));
-                    ngErrors++;
                     if (CmdLine[CmdParam.ForceImport].IsPresent)
                     {
                       ngLicSkipped++;
@@ -1338,7 +1334,6 @@ SELECT TOP 1 id FROM @ident_table", conn, conTran);
                 {
                   WriteRedLine(string.Format(" L:{0,3},C:{1,2}: Unknown license kind '{2}' (must be: \"per [device,user,connection,processor]\")", 
                                              nRow, (int)ColDefImpLic.LicCAL, line[(int)ColDefImpLic.LicCAL]));
-                  ngErrors++;
                   if (CmdLine[CmdParam.ForceImport].IsPresent)
                   {
                     ngLicSkipped++;
@@ -1406,7 +1401,6 @@ SELECT TOP 1 id FROM @ident_table", conn, conTran);
                     {
                       WriteRedLine(string.Format(" L:{0,3},C:{1,2}: {3} '{2}' not found (or multiple) in DB", nRow, (int)ColDefImpLic.ItmPcUser, pc_user,
                         lic_mode == LicMode.PerUser ? "User" : "Computer"));
-                      ngErrors++;
                       if (CmdLine[CmdParam.ForceImport].IsPresent)
                         continue;
                       else
