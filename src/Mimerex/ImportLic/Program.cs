@@ -1499,9 +1499,10 @@ where lintDocumentKindId=1
                     // if doc not exist, create it
                     if (documentid == 0)
                     {
-                      // The reseller is created when it is missing. Its UID is max+1 over rows
-                      // with txtCertifiedBy IS NULL, or 1 when there are none, so two importers
-                      // running at the same time could pick the same UID.
+                      // A named reseller is created when it is missing; an empty name leaves the
+                      // invoice without one. Its UID is max+1 over rows with txtCertifiedBy IS
+                      // NULL, or 1 when there are none, so two importers running at the same time
+                      // could pick the same UID.
                       cmd = new SqlCommand(@"if not exists (select intCompanyId from tblCompany where lower(txtName) = lower(@docreseller) AND bolReseller=1)
 begin insert into tblCompany (intCompanyUID,txtName,bolProducer,bolReseller,bolPrint,dteTimeStamp,bolValid)
 select case when count(*) = 0 then 1 else max(intCompanyUID)+1 end, @docreseller, 0, 1,	0, getdate(), 1
@@ -1513,11 +1514,12 @@ else select intCompanyId from tblCompany where LOWER(txtName) = LOWER(@docresell
                       cmd.Parameters.Clear();
                       cmd.Parameters.Add("@docreseller", System.Data.SqlDbType.NVarChar, 255).Value = invoice_reseller;
 
-                      int reseller_id = int.Parse(cmd.ExecuteScalar().ToString());
+                      object reseller_id = DBNull.Value;
+                      if (invoice_reseller.Length > 0)
+                        reseller_id = int.Parse(cmd.ExecuteScalar().ToString());
 
-                      // The INSERT into tblDocument runs before @personId is assigned, so
-                      // liCreatedPersonId gets NULL. This script also links the document to the
-                      // licence, so the link statement below finds the row already present.
+                      // This script also links the document to the licence, so the link statement
+                      // below finds the row already present.
                       cmd = new SqlCommand(@"
 declare @documentId int, @personId int, @documentFolderId int;
 select @documentFolderId = (
@@ -1525,10 +1527,10 @@ select @documentFolderId = (
     FROM DocumentFolder DF
     WHERE DF.SwLicenses = 1
     ORDER BY DF.id ASC);
+select @personId=iPersonId from tPerson where bPersonSystem=1;
 insert into tblDocument (IdNumber,lintDocumentKindId,txtMemo,CreatedDate,lintResellerCompanyId,txtIdNumber2,liCreatedPersonId,TransferConfirmTypeId,DocumentFolderId)
 	values (@docno,1,@docnote,@created,@docreseller,@docno2,@personId,1,@documentFolderId);
 select @documentId=scope_identity();
-select @personId=iPersonId from tPerson where bPersonSystem=1;
 insert into LicHistDocument (LicHistId,AMDocumentId) values (@lichistid,@documentId);
 select @documentId;", conn, conTran);
 
