@@ -654,15 +654,9 @@ ImportLic.exe /input ""D:\licenceItems.csv"" /server ""server.\sql"" /db ""mimer
             switch (ImportMode)
             {
               case Mode.ImportLicenses:
-                int ret_val0;
-                if ((ret_val0 = ImportLicenses(conn, csv)) != 0)
-                  return ret_val0;
-                break;
+                return ImportLicenses(conn, csv);
               case Mode.UpdateItems:
-                int ret_val1;
-                if ((ret_val1 = UpdateItems(conn, csv)) != 0)
-                  return ret_val1;
-                break;
+                return UpdateItems(conn, csv);
               default:
                 WriteRedLine("Uknown mode.");
                 return 1;
@@ -676,7 +670,6 @@ ImportLic.exe /input ""D:\licenceItems.csv"" /server ""server.\sql"" /db ""mimer
         WriteRedLine(string.Format("Can't read file '{0}': {1}", CmdLine[CmdParam.Input].Value, ex.ToString()));
         return 1;
       }
-      return 0;
     }
 
     /// <summary>
