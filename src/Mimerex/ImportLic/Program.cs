@@ -1426,7 +1426,7 @@ VALUES (@lichist,@nodeId,@itmak,@itmnote,@itmin,@itmdep,@itmreq)", conn, conTran
                       cmd.Parameters.Add("@itmreq", System.Data.SqlDbType.NVarChar, 255).Value = StringOrNull(itm_req);
                       cmd.Parameters.Add("@nodeId", System.Data.SqlDbType.Int).Value = nodeid;
 
-                      if (int.Parse(cmd.ExecuteNonQuery().ToString()) == 0)
+                      if (cmd.ExecuteNonQuery() == 0)
                       {
                         if (CmdLine[CmdParam.ForceImport].IsPresent)
                         {
@@ -1487,7 +1487,7 @@ where lintDocumentKindId=1
                     cmd.Parameters.Add("@docno", System.Data.SqlDbType.NVarChar, 255).Value = invoice_no.ToLower();
                     dback = cmd.ExecuteScalar();
                     if (dback != null)
-                      documentid = int.Parse(cmd.ExecuteScalar().ToString());
+                      documentid = int.Parse(dback.ToString());
 
                     // if doc not exist, create it
                     if (documentid == 0)
@@ -1576,7 +1576,7 @@ insert into LicHistDocument (LicHistId,AMDocumentId) values (@lichistid,@docid);
                     // ExecuteNonQuery returns the rows affected by the guarded INSERT, and it is 0
                     // when the link already exists. For a document created just above, the
                     // creation script has already inserted the link.
-                    if (int.Parse(cmd.ExecuteNonQuery().ToString()) == 0)
+                    if (cmd.ExecuteNonQuery() == 0)
                     {
                       if (CmdLine[CmdParam.ForceImport].IsPresent)
                       {
@@ -1609,7 +1609,7 @@ WHERE lintDocumentKindId=4
                     cmd.Parameters.Add("@certno", System.Data.SqlDbType.NVarChar, 255).Value = certno.ToLower();
                     dback = cmd.ExecuteScalar();
                     if (dback != null)
-                      certid = int.Parse(cmd.ExecuteScalar().ToString());
+                      certid = int.Parse(dback.ToString());
 
                     // if CERT not exist, create it
                     if (certid == 0)
@@ -1658,7 +1658,7 @@ INSERT INTO LicHistDocument (LicHistId,AMDocumentId) VALUES (@lichistid,@certid)
                     cmd.Parameters.Clear();
                     cmd.Parameters.Add("@lichistid", System.Data.SqlDbType.Int).Value = lichist_id;
                     cmd.Parameters.Add("@certid", System.Data.SqlDbType.Int).Value = certid;
-                    if (int.Parse(cmd.ExecuteNonQuery().ToString()) == 0)
+                    if (cmd.ExecuteNonQuery() == 0)
                     {
                       if (CmdLine[CmdParam.ForceImport].IsPresent)
                       {
