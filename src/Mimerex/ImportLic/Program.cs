@@ -737,7 +737,7 @@ ImportLic.exe /input ""D:\licenceItems.csv"" /server ""server.\sql"" /db ""mimer
                     // A second row means the name is ambiguous. It is treated like "not found" by
                     // resetting the id to 0.
                     if (rd.Read())
-                      prodInDb = (rd["intProductId"] as int?) ?? default(int);
+                      prodInDb = (rd["intProductId"] as int?) ?? 0;
                     if (rd.Read())
                       prodInDb = 0;
                   }
@@ -875,7 +875,7 @@ ImportLic.exe /input ""D:\licenceItems.csv"" /server ""server.\sql"" /db ""mimer
                   using (SqlDataReader rd = findOrg.ExecuteReader())
                   {
                     if (rd.Read())
-                      org = (rd["intNodeId"] as int?) ?? default(int);
+                      org = (rd["intNodeId"] as int?) ?? 0;
                     if (rd.Read())
                       org = 0;
                   }
@@ -1794,9 +1794,9 @@ INSERT INTO LicHistDocument (LicHistId,AMDocumentId) VALUES (@lichistid,@certid)
             {
               if (rd.Read())
               {
-                dbId = (rd["intLicHistId"] as int?) ?? default(int);
-                licKind = (rd["LicKindId"] as int?) ?? default(int);
-                autoAssign = (rd["AutoAssign"] as bool?) ?? default(bool);
+                dbId = (rd["intLicHistId"] as int?) ?? 0;
+                licKind = (rd["LicKindId"] as int?) ?? 0;
+                autoAssign = (rd["AutoAssign"] as bool?) ?? false;
               }
               // An ambiguous UId is treated like an unknown one.
               if (rd.Read())
@@ -1892,8 +1892,8 @@ INSERT INTO LicHistDocument (LicHistId,AMDocumentId) VALUES (@lichistid,@certid)
               {
                 if (rd.Read())
                 {
-                  nodeId = (rd["NodeId"] as int?) ?? default(int);
-                  cntAssigned = (rd["cnt"] as int?) ?? default(int);
+                  nodeId = (rd["NodeId"] as int?) ?? 0;
+                  cntAssigned = (rd["cnt"] as int?) ?? 0;
                 }
               }
             }
