@@ -1911,7 +1911,7 @@ INSERT INTO LicHistDocument (LicHistId,AMDocumentId) VALUES (@lichistid,@certid)
                 {
                   Mimerex.API.AM.ObjectProperty.Update(nodeId, Mimerex.API.Common.Model.Database.tblKind.KindCode.PersonName, name, true);
                 }
-                catch (Exception ex) when (ex is Mimerex.API.AM.Exceptions.InvalidPropertyException) { }
+                catch (Mimerex.API.AM.Exceptions.InvalidPropertyException) { }
               }
               using (var cmd = new SqlCommand(@"exec spCalcNodeName @nodeId", conn, chkTran))
               {
@@ -1989,7 +1989,7 @@ INSERT INTO LicHistDocument (LicHistId,AMDocumentId) VALUES (@lichistid,@certid)
                 });
                 ngLicAssigned++;
               }
-              catch (Exception ex) when (ex is Mimerex.API.AM.Exceptions.LicenseAlreadyAssignedException)
+              catch (Mimerex.API.AM.Exceptions.LicenseAlreadyAssignedException)
               {
                 /* ignore, license is already assigned */
               }
@@ -1999,8 +1999,7 @@ INSERT INTO LicHistDocument (LicHistId,AMDocumentId) VALUES (@lichistid,@certid)
             foreach (var itemDb in itemsDb.Where(item =>
                       !licItems.Contains(new CsvLicenseItem(item.lintLicHistId, item.NodeId.GetValueOrDefault(0)), new LicenseItemEqualityComparer())))
             {
-              var itemDbId = itemDb.intLicHistItemId;
-              Mimerex.API.AM.License.Release(itemDbId, null);
+              Mimerex.API.AM.License.Release(itemDb.intLicHistItemId, null);
               ngLicReleased++;
             }
 
