@@ -1012,10 +1012,10 @@ ImportLic.exe /input ""D:\licenceItems.csv"" /server ""server.\sql"" /db ""mimer
               int lic_count = int.Parse(line[(int)ColDefImpLic.LicCount]);
               LicMode lic_mode = GetLicMode(line[(int)ColDefImpLic.LicCAL]);
               DateTime valid_from = DateTime.Parse(line[(int)ColDefImpLic.LicValidFrom]);
-              DateTime valid_to = new DateTime(1, 1, 1);
+              DateTime valid_to = DateTime.MinValue;
               if (line[(int)ColDefImpLic.LicValidTo].Length > 0)
                 valid_to = DateTime.Parse(line[(int)ColDefImpLic.LicValidTo]);
-              DateTime lic_upgTo = new DateTime(1, 1, 1);
+              DateTime lic_upgTo = DateTime.MinValue;
               if (line[(int)ColDefImpLic.LicUpgTo].Length > 0)
                 lic_upgTo = DateTime.Parse(line[(int)ColDefImpLic.LicUpgTo]);
               LicType lictype = StringToLicType(line[(int)ColDefImpLic.LicType]);
@@ -1050,7 +1050,7 @@ ImportLic.exe /input ""D:\licenceItems.csv"" /server ""server.\sql"" /db ""mimer
               string invoice_nt = "";
               string invoice_ap = "";
               string invoice_reseller = "";
-              DateTime invoice_dc = new DateTime(1, 1, 1);
+              DateTime invoice_dc = DateTime.MinValue;
               if (line.Length > (int)ColDefImpLic.DocNo && line[(int)ColDefImpLic.DocNo].Length > 0)
               {
                 invoice_no        = line[(int)ColDefImpLic.DocNo];
@@ -1161,8 +1161,8 @@ WHERE lh.lintProductId=@productId
                 {
                   cmdtext += "AND OrganizationNodeId IS NULL\n";
                 }
-                // DateTime(1,1,1) stands for "no date". A year greater than 1 therefore means the
-                // column was filled in the CSV.
+                // DateTime.MinValue (year 1) stands for "no date". A year greater than 1 therefore
+                // means the column was filled in the CSV.
                 if (valid_to.Year > 1)
                 {
                   cmdtext += "AND dteDateExpire = @dteuntil\n";
