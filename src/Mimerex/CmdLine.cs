@@ -39,21 +39,21 @@ namespace Mimerex
         {
             CmdLineParameter currParam = null;
 
-            foreach (string line in cmdline)
+            foreach (string arg in cmdline)
             {
                 // An argument starting with '-' or '/' is a switch; the rest must match a
                 // registered name exactly, so case matters.
-                if (line.Length > 0 && (line[0] == '-' || line[0] == '/'))
+                if (arg.Length > 0 && (arg[0] == '-' || arg[0] == '/'))
                 {
                     bool ok = false;
-                    string line_ = line.Substring(1);
+                    string name = arg.Substring(1);
                     foreach (CmdLineParameter param in _cmdLineParams.Values)
                     {
-                        if (line_.CompareTo(param.Name) == 0)
+                        if (name.CompareTo(param.Name) == 0)
                         {
                             // A switch may appear only once, even if it carries no value.
                             if (param.IsPresent)
-                                throw new CmdLineException(string.Format("Error: multiple definition of '{0}'", line_));
+                                throw new CmdLineException(string.Format("Error: multiple definition of '{0}'", name));
                             param.IsPresent = true;
                             currParam = param;
                             ok = true;
@@ -61,16 +61,16 @@ namespace Mimerex
                         }
                     }
                     if (!ok)
-                        throw new CmdLineException(string.Format("Error: unknown parameter '{0}'", line_));
+                        throw new CmdLineException(string.Format("Error: unknown parameter '{0}'", name));
                     continue;
                 }
 
                 // Any other argument is the value of the switch just before it; only one value
                 // binds, so a second bare word throws.
                 if (currParam == null)
-                    throw new CmdLineException(string.Format("Error: unbound value '{0}'", line));
+                    throw new CmdLineException(string.Format("Error: unbound value '{0}'", arg));
 
-                currParam.Value = line;
+                currParam.Value = arg;
                 currParam = null;
             }
         }
