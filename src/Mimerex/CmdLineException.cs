@@ -12,7 +12,7 @@ namespace Mimerex
         /// Serialization constructor used when the exception is deserialized; the other overloads
         /// follow the usual Exception pattern.
         /// </summary>
-        public CmdLineException(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context) : base(info, context) { }
+        public CmdLineException(SerializationInfo info, StreamingContext context) : base(info, context) { }
         public CmdLineException(string message, Exception innerException) : base(message, innerException) { }
         public CmdLineException(string message) : base(message) { }
         public CmdLineException() { }

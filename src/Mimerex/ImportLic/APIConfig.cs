@@ -1,4 +1,3 @@
-using Mimerex;
 using Mimerex.API.Common.Model.Database;
 using Mimerex.API.Setting;
 using Hangfire;
